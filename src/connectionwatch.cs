@@ -24,6 +24,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps {
 						// fresh connection.
 						nRealmNode realm = new nRealmNode(attributes);
 						realm.waitForEntireNameSpace(5000);
+						register(realm);
 						nRealmNode masterRealm = getMaster(realm);
 						if (masterRealm !=null)
 						{

@@ -103,6 +103,25 @@ namespace com.lanritro.nirvana.nAdminAPI.apps.tests
 		}
 
 		[Fact]
+		public void connectionWatch()
+		{
+			String rname = freeRname(), master = freeRname();
+			using (program server = serve(rname, "realm a\ncluster true " + master + "\nchannel /orders\n+ / 1 ann@host\n+ /orders 2 bob@host;sue@host durable\n"))
+			using (program masterServer = serve(master, "realm b\ncluster true " + master + "\n"))
+			using (program watch = new program("connectionwatch.dll", rname))
+			{
+				watch.waitFor("User [ann@host] Realm: New Connection : : New Connection : 1 Subject:ann@host");
+				watch.waitFor("Chan: /orders with name [durable]: New Connection :2");
+				watch.waitFor("Subject[1] sue@host");
+				server.type("- / 1 ann@host");
+				watch.waitFor("User [ann@host] Realm: Del Connection : : Del Connection : 1");
+				server.type("channel /news/today");
+				server.type("+ /news/today 7 joe@host live");
+				watch.waitFor("User [joe@host] Chan: /news/today with name [live]: New Connection : 7 Subject:joe@host");
+			}
+		}
+
+		[Fact]
 		public void nothingListening()
 		{
 			using (program watch = new program("connectionwatch.dll", freeRname()))
