@@ -2,6 +2,7 @@
 // connectionwatch calls, reading a realm from the stand-in realm server (server.cs) as lines.
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
@@ -93,10 +94,10 @@ namespace com.lanritro.nirvana.nAdminAPI
 
 	public class nContainer
 	{
-		internal Dictionary<String, Object> nodes = new Dictionary<String, Object>();
+		internal ConcurrentDictionary<String, Object> nodes = new ConcurrentDictionary<String, Object>();
 		public IEnumerator getNodes()
 		{
-			return new List<Object>(nodes.Values).GetEnumerator();
+			return nodes.Values.GetEnumerator();
 		}
 	}
 
@@ -163,7 +164,7 @@ namespace com.lanritro.nirvana.nAdminAPI
 		private TcpClient client;
 		private ManualResetEvent loaded = new ManualResetEvent(false);
 		private nContainer root = new nContainer();
-		private Dictionary<String, nLeafNode> channels = new Dictionary<String, nLeafNode>();
+		private ConcurrentDictionary<String, nLeafNode> channels = new ConcurrentDictionary<String, nLeafNode>();
 		private nClusterNode cluster;
 		public String Name { get; private set; }
 
@@ -189,10 +190,7 @@ namespace com.lanritro.nirvana.nAdminAPI
 		}
 		public IEnumerator getNodes()
 		{
-			lock (this)
-			{
-				return root.getNodes();
-			}
+			return root.getNodes();
 		}
 		public void addConnectionListener(nConnectionListener listener)
 		{
