@@ -40,6 +40,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps {
 							Console.WriteLine("Master realm not found using " + realm.Name);
 							System.Threading.Thread.Sleep(5000);
 						}
+						realm.close();
 
 					}
 					catch(Exception de)
@@ -110,11 +111,13 @@ namespace com.lanritro.nirvana.nAdminAPI.apps {
 			{
 				case 0 :	
 					Usage();
+					Environment.Exit(1);
 					return;
 				case 1 :	
 					if (args[0].Equals("-?")) 
 					{
 						Usage();
+						Environment.Exit(0);
 						return;
 					}
 					getOptions(args);

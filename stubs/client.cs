@@ -17,10 +17,6 @@ namespace com.lanritro.nirvana.client
 		public nSessionAttributes(String rname)
 		{
 			uri = new Uri(rname);
-			if (uri.Scheme != "nsp" || uri.Port < 0)
-			{
-				throw new UriFormatException(rname);
-			}
 			this.rname = rname;
 		}
 	}
@@ -196,7 +192,7 @@ namespace com.lanritro.nirvana.nAdminAPI
 		{
 			channels["/"].addListener(listener);
 		}
-		internal void close()
+		public void close()
 		{
 			client.Close();
 		}

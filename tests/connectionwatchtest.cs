@@ -75,8 +75,8 @@ namespace com.lanritro.nirvana.nAdminAPI.apps.tests
 		{
 			using (program watch = new program("connectionwatch.dll", "-?"))
 			{
-				watch.waitFor("<rname> - the rname of the server to connect to");
 				Assert.True(watch.ended());
+				Assert.DoesNotContain("Connecting", watch.waitFor("<rname> - the rname of the server to connect to"));
 			}
 		}
 
@@ -113,11 +113,12 @@ namespace com.lanritro.nirvana.nAdminAPI.apps.tests
 				watch.waitFor("User [ann@host] Realm: New Connection : : New Connection : 1 Subject:ann@host");
 				watch.waitFor("Chan: /orders with name [durable]: New Connection :2");
 				watch.waitFor("Subject[1] sue@host");
+				Thread.Sleep(6000);
 				server.type("- / 1 ann@host");
 				watch.waitFor("User [ann@host] Realm: Del Connection : : Del Connection : 1");
 				server.type("channel /news/today");
 				server.type("+ /news/today 7 joe@host live");
-				watch.waitFor("User [joe@host] Chan: /news/today with name [live]: New Connection : 7 Subject:joe@host");
+				Assert.Equal(2, watch.waitFor("User [joe@host] Chan: /news/today with name [live]: New Connection : 7 Subject:joe@host").Split("Del Connection : 1").Length);
 			}
 		}
 
