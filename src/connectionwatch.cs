@@ -43,10 +43,10 @@ namespace com.lanritro.nirvana.nAdminAPI.apps {
 						realm.close();
 
 					}
-					catch(Exception de)
+					catch(Exception e)
 					{
-						Console.WriteLine("Exception " + de.Message);
-						Console.WriteLine(de.StackTrace);
+						Console.WriteLine("Exception " + e.Message);
+						Console.WriteLine(e.StackTrace);
 						System.Threading.Thread.Sleep(5000);
 					}
 				}
@@ -63,9 +63,9 @@ namespace com.lanritro.nirvana.nAdminAPI.apps {
 				}
 				
 			}
-			catch(Exception v)
+			catch(Exception e)
 			{
-				Console.WriteLine(v.StackTrace);
+				Console.WriteLine(e.StackTrace);
 			}
 		}
 
@@ -182,11 +182,11 @@ namespace com.lanritro.nirvana.nAdminAPI.apps {
 		/// This walks the tree recursively. Leaves get a channel listener, containers are descended
 		/// into, and realms are registered with an observer and a realm listener.
 		/// </summary>
-		private void register(System.Collections.IEnumerator enum1)
+		private void register(System.Collections.IEnumerator nodes)
 		{
-			while (enum1.MoveNext()) 
+			while (nodes.MoveNext()) 
 			{
-				Object obj = enum1.Current;
+				Object obj = nodes.Current;
 				if (obj is nLeafNode) 
 				{
 					((nLeafNode)obj).addListener(new nChannelWatch((nLeafNode)obj, this));
