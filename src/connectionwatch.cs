@@ -11,7 +11,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps {
 			try
 			{
 				processArgs(args);
-				Console.WriteLine(("Connecting to "+realmUrl));
+				Console.WriteLine("Connecting to "+realmUrl);
 				nSessionAttributes attributes = new nSessionAttributes(realmUrl);
 				// Up to 1000 attempts, each ending in a 5 second sleep, so a full run lasts at
 				// least about 5000 seconds (1000 × 5 s) before the quit prompt.
@@ -151,9 +151,8 @@ namespace com.lanritro.nirvana.nAdminAPI.apps {
 			{
 				// Only channel connection details carry a named subscriber, so other kinds are not
 				// logged on add, while del logs every kind.
-				if (cd is nChannelConnectionDetails) 
+				if (cd is nChannelConnectionDetails ccd) 
 				{
-					nChannelConnectionDetails ccd = (nChannelConnectionDetails)cd;
 					myWatcher.newConnection("Chan: "+ myChannel.getAbsolutePath() +" with name [" + ccd.getNamedSubscriber() +"]",ccd);
 				}
 			}
@@ -187,21 +186,21 @@ namespace com.lanritro.nirvana.nAdminAPI.apps {
 			while (nodes.MoveNext()) 
 			{
 				Object obj = nodes.Current;
-				if (obj is nLeafNode) 
+				if (obj is nLeafNode leaf) 
 				{
-					((nLeafNode)obj).addListener(new nChannelWatch((nLeafNode)obj, this));
+					leaf.addListener(new nChannelWatch(leaf, this));
 				} 
 				else 
 				{
-					if (obj is nContainer) 
+					if (obj is nContainer container) 
 					{
-						register(((nContainer)obj).getNodes());
+						register(container.getNodes());
 					} 
 					else 
 					{
-						if (obj is nRealmNode) 
+						if (obj is nRealmNode realm) 
 						{
-							register((nRealmNode)obj);
+							register(realm);
 						}
 					}
 				}
@@ -217,20 +216,20 @@ namespace com.lanritro.nirvana.nAdminAPI.apps {
 			// Both branches read subject [0], so an empty subject array throws here.
 			if (cd.getSubject().Length == 1)
 			{
-					Console.WriteLine(""+ DateTime.Now.ToString()+ 
+					Console.WriteLine(DateTime.Now+ 
 						" User ["+cd.getSubject()[0]+"] "+target
 						+": New Connection : " +cd.getId()
 						+" Subject:"+cd.getSubject()[0]);
 			} 
 			else
 			{
-				Console.WriteLine(""+ DateTime.Now.ToString()+ 
+				Console.WriteLine(DateTime.Now+ 
 					" User ["+cd.getSubject()[0]+"] "+target
 					+": New Connection :"+cd.getId());
 				// Subjects are listed one per line, indexed from 0.
 				for(int i=0;i<cd.getSubject().Length;i++)
 				{
-					Console.WriteLine(""+ DateTime.Now+ 
+					Console.WriteLine(DateTime.Now+ 
 						" Subject["+i+"] "+cd.getSubject()[i]);
 				}
 			}
@@ -238,13 +237,12 @@ namespace com.lanritro.nirvana.nAdminAPI.apps {
 
 		private void delConnection(String target,nConnectionDetails cd)
 		{
-			Console.WriteLine(""+ DateTime.Now.ToString()+ 
+			Console.WriteLine(DateTime.Now+ 
 				" User ["+cd.getSubject()[0]+"] "+target
 				+": Del Connection : " +cd.getId());
 		}
-		private void register(nRealmNode node)
+		private void register(nRealmNode realm)
 		{
-			nRealmNode realm = node;
 			realm.addObserver(this);
 			realm.addConnectionListener(new nRealmWatch(this));
 			register(realm.getNodes());
@@ -261,15 +259,15 @@ namespace com.lanritro.nirvana.nAdminAPI.apps {
 		{
 			try 
 			{
-				if (obj is nLeafNode) 
+				if (obj is nLeafNode leaf) 
 				{
-					((nLeafNode)obj).addListener(new nChannelWatch((nLeafNode)obj, this));
+					leaf.addListener(new nChannelWatch(leaf, this));
 				} 
 				else 
 				{
-					if (obj is nContainer) 
+					if (obj is nContainer container) 
 					{
-						register(((nContainer)obj).getNodes());
+						register(container.getNodes());
 					}
 				}
 			}
